@@ -753,7 +753,6 @@ public class Gameplay : MonoBehaviour
 
         float deltaY = combatPhase2Speed * Time.deltaTime * combatPhase2Direction;
         Vector3 pos = combatPhase2Object.position + new Vector3(0f, deltaY, 0f);
-        pos.x = top.x;
 
         if (combatPhase2Direction < 0f && pos.y <= bottom.y)
         {
