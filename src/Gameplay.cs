@@ -1030,6 +1030,7 @@ public class Gameplay : MonoBehaviour
             backgroundSpriteRenderer.material = defaultMaterial;
 
         }
+        Destroy(mat);
      
     }
 

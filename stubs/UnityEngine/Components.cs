@@ -84,9 +84,8 @@ namespace UnityEngine
     }
 
     /// <summary>Holds the float properties it was given.</summary>
-    public class Material
+    public class Material : Object
     {
-        public string name;
         readonly Dictionary<string, float> floats = new Dictionary<string, float>();
 
         public Material()

@@ -117,9 +117,10 @@ namespace UnityEngine
             return copy;
         }
 
-        public static void Destroy(GameObject obj)
+        /// <summary>A game object leaves at the frame's end; an asset such as a material holds nothing here.</summary>
+        public static void Destroy(Object obj)
         {
-            obj.destroyed = true;
+            if (obj is GameObject gameObject) gameObject.destroyed = true;
         }
 
         public static T[] FindObjectsOfType<T>() where T : Component
