@@ -533,17 +533,16 @@ public class Gameplay : MonoBehaviour
 
         yield return new WaitForSeconds(0.3f);
 
-        // Despite the name topRight, the orthographic branch places the object at the bottom-right
-        // corner, and the viewport point (1,0) is also bottom-right. Here lockClockWatchObject
-        // pins the object there every frame until the phase ends.
+        // Both branches place the object at the bottom-right corner of the view, and
+        // lockClockWatchObject pins it there every frame until the phase ends.
         if (clockWatchObject != null && cam != null)
         {
-            Vector3 topRight;
+            Vector3 bottomRight;
             if (cam.orthographic)
             {
                 float h = cam.orthographicSize;
                 float w = h * cam.aspect;
-                topRight = new Vector3(
+                bottomRight = new Vector3(
                     cam.transform.position.x + w,
                     cam.transform.position.y - h,
                     clockWatchObject.position.z
@@ -552,12 +551,12 @@ public class Gameplay : MonoBehaviour
             else
             {
                 float depth = Mathf.Abs(clockWatchObject.position.z - cam.transform.position.z);
-                Vector3 tr = cam.ViewportToWorldPoint(new Vector3(1f, 0f, depth));
-                topRight = new Vector3(tr.x, tr.y, clockWatchObject.position.z);
+                Vector3 br = cam.ViewportToWorldPoint(new Vector3(1f, 0f, depth));
+                bottomRight = new Vector3(br.x, br.y, clockWatchObject.position.z);
             }
-            clockWatchTargetPosition = topRight;
+            clockWatchTargetPosition = bottomRight;
             lockClockWatchObject = true;
-            clockWatchObject.position = topRight;
+            clockWatchObject.position = bottomRight;
         }
 
         if (hitSound != null && sfxSource != null)
