@@ -1103,8 +1103,7 @@ public class Gameplay : MonoBehaviour
         // ставим строго к правому краю
         float right = screenWidth / 2f;
 
-        float newWidth = targetWidth;
-        float centerX = right - newWidth / 2f;
+        float centerX = right - targetWidth / 2f;
 
         // The X position assumes the camera sits at the origin, because the right edge is taken as
         // screenWidth/2 in world space.
